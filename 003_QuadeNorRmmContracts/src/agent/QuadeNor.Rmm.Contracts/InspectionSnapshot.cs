@@ -1,0 +1,7 @@
+namespace QuadeNor.Rmm.Contracts;
+
+public record InspectionSnapshot(
+    CollectedSection<ServiceInfo> Services,
+    CollectedSection<ProcessInfo> Processes,
+    CollectedSection<SoftwareInfo> Software,
+    CollectedSection<WindowsEventInfo> Events);
