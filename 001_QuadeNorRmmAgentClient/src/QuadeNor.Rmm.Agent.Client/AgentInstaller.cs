@@ -213,11 +213,11 @@ internal static class AgentInstaller
                 Native.WriteJson(Path.Combine(helper, "appsettings.json"), new
                 {
                     Agent = new { DataPath = data },
-                    RemoteHelper = new
+                    RustDesk = new
                     {
-                        RemoteDataPath = remoteData, Enabled = true, Unattended = true, VerifyInstaller = true,
-                        RustDeskVersion = "1.4.8",
-                        PortableMsiSha256 = "F0053229FA2A2459C8B86F326C3E7423018A72F010F9758DC21BE171B112D1B2"
+                        DataPath = remoteData, Enabled = true, Unattended = true, VerifyInstaller = true,
+                        ApprovedVersion = "1.4.8",
+                        InstallerSha256 = "F0053229FA2A2459C8B86F326C3E7423018A72F010F9758DC21BE171B112D1B2"
                     },
                     Logging = new { LogLevel = new { Default = "Information" } }
                 });
@@ -299,8 +299,8 @@ internal static class AgentInstaller
             await Native.Protect(directory, false);
         }
         Native.CopyPackage(package, helper, false);
-        Native.WriteJson(Path.Combine(helper, "appsettings.json"), new { Agent = new { DataPath = updateData } });
-        Native.WriteJson(Path.Combine(helper, "update-identity.json"), new { DeviceId = device, TenantId = tenant, TrustedPublicKey = trustedKey });
+        Native.WriteJson(Path.Combine(helper, "appsettings.json"), new { Updates = new { DataPath = updateData } });
+        Native.WriteJson(Path.Combine(helper, "update-identity.json"), new { DeviceId = device, TenantId = tenant, JobPublicKey = trustedKey });
         var query = await Native.Run(Native.SystemTool("sc.exe"), new[] { "query", Service }, null, null, 120);
         var running = Regex.IsMatch(query.Output, @":\s*4\s+");
         var registered = false;

@@ -112,8 +112,8 @@ public sealed class UpdateBroker : BackgroundService
         var outcome = job.Command switch
         {
             "updates.scan" => null,
-            "updates.install" => await WindowsUpdates.Install(job.Update!, ct),
-            "updates.msi" => msi.Install(job.Update!, ct),
+            "updates.install" when job.Update!.Provider == "MSI" => await msi.Install(job.Update, job.ExpiresUtc, ct),
+            "updates.install" => WindowsUpdates.Install(job.Update!, job.ExpiresUtc),
             _ => throw new CryptographicException("Unsupported update command.")
         };
         return job.Command == "updates.scan" ? Scan(job.Nonce, msi)

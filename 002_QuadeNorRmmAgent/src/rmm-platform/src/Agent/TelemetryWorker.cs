@@ -105,7 +105,7 @@ public sealed class TelemetryWorker : BackgroundService
 
     async Task Deliver(CancellationToken ct)
     {
-        using var http = clients.CreateClient("control-plane");
+        using var http = clients.CreateClient("server");
         http.Timeout = TimeSpan.FromSeconds(20);
         var failures = 0;
         while (!ct.IsCancellationRequested) {
@@ -114,6 +114,7 @@ public sealed class TelemetryWorker : BackgroundService
             var item = active.Outbox.Peek();
             if (item is null) { await Task.Delay(TimeSpan.FromSeconds(Math.Min(5, sampleSeconds)), ct); continue; }
             try {
+                http.DefaultRequestHeaders.Authorization = new("Bearer", active.Identity.Credential);
                 using var response = await http.PostAsJsonAsync("agent/telemetry", item.Batch, ApiJson.Options, ct);
                 if (response.StatusCode == System.Net.HttpStatusCode.BadRequest) {
                     if (!active.Outbox.Reject(item)) active.Outbox.Release(item);

@@ -1,0 +1,9 @@
+using System.Text.Json;
+
+namespace QuadeNor.Rmm.Agent;
+
+/// <summary>The server API's JSON: System.Text.Json's web defaults (shared/server-api.md).</summary>
+public static class ApiJson
+{
+    public static JsonSerializerOptions Options => JsonSerializerOptions.Web;
+}

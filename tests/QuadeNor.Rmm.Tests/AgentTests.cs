@@ -1,0 +1,208 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Extensions.Time.Testing;
+using QuadeNor.Rmm.Agent;
+using QuadeNor.Rmm.Contracts;
+
+namespace QuadeNor.Rmm.Tests;
+
+public class BrokerWireTests
+{
+    [Fact]
+    public async Task CarriesEachMessageAcrossAStreamAndBack()
+    {
+        using var stream = new MemoryStream();
+        var request = new RemoteBrokerRequest(new SignedJob("payload", "signature"), true);
+        await BrokerWire.Write(stream, request, CancellationToken.None);
+        await BrokerWire.Write(stream, new RemoteBrokerRequest(), CancellationToken.None);
+        stream.Position = 0;
+        Assert.Equal(request, await BrokerWire.Read<RemoteBrokerRequest>(stream, CancellationToken.None));
+        Assert.Equal(new RemoteBrokerRequest(), await BrokerWire.Read<RemoteBrokerRequest>(stream, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task RefusesOverLongAndTruncatedMessages()
+    {
+        var request = new RemoteBrokerRequest(new SignedJob(new string('x', 200), "signature"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrokerWire.Write(new MemoryStream(), request, CancellationToken.None, 100));
+        using var stream = new MemoryStream();
+        await BrokerWire.Write(stream, request, CancellationToken.None);
+        stream.Position = 0;
+        await Assert.ThrowsAsync<InvalidDataException>(() => BrokerWire.Read<RemoteBrokerRequest>(stream, CancellationToken.None, 100));
+        using var truncated = new MemoryStream(stream.ToArray()[..^10]);
+        await Assert.ThrowsAnyAsync<IOException>(() => BrokerWire.Read<RemoteBrokerRequest>(truncated, CancellationToken.None));
+    }
+}
+
+public sealed class RebootOperationTests : IDisposable
+{
+    readonly string journal = Directory.CreateTempSubdirectory("reboot-").FullName;
+    readonly FakeTimeProvider clock = new(DateTimeOffset.UtcNow);
+    DateTimeOffset boot = DateTimeOffset.UtcNow.AddHours(-5);
+    readonly List<int> scheduled = [];
+
+    public void Dispose() => Directory.Delete(journal, true);
+
+    static JobPayload Job() => new(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), MaintenanceCommands.Reboot, "n-1",
+        DateTime.UtcNow, DateTime.UtcNow.AddMinutes(5));
+
+    [Fact]
+    public void SchedulesOnceAndAnswersRestartedAfterALaterBoot()
+    {
+        var power = new RebootOperation(journal, () => boot, scheduled.Add, clock);
+        var job = Job();
+        Assert.Equal("RestartScheduled", power.Run(job).Outcome.Stage);
+        Assert.Equal([MaintenanceCommands.RebootNoticeSeconds], scheduled);
+        var again = power.Run(job);
+        Assert.Equal("RestartScheduled", again.Outcome.Stage);
+        Assert.Equal("n-1", again.Nonce);
+        Assert.Single(scheduled);
+        boot = DateTimeOffset.UtcNow;
+        Assert.Equal("Restarted", new RebootOperation(journal, () => boot, scheduled.Add, clock).Run(job).Outcome.Stage);
+        Assert.Single(scheduled);
+    }
+
+    [Fact]
+    public void AnswersASchedulingFailureWithoutRetrying()
+    {
+        var attempts = 0;
+        var power = new RebootOperation(journal, () => boot, _ => { attempts++; throw new IOException("refused"); }, clock);
+        var job = Job();
+        Assert.Equal("RestartFailed", power.Run(job).Outcome.Stage);
+        boot = DateTimeOffset.UtcNow;
+        Assert.Equal("RestartFailed", power.Run(job).Outcome.Stage);
+        Assert.Equal(1, attempts);
+    }
+}
+
+public sealed class AgentUpgradeExtractTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("upgrade-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    /// <summary>A release zip holding the agent's own assembly and the files the updater requires, changed by the test.</summary>
+    string Package(Action<ZipArchive>? change = null, params string[] leaveOut)
+    {
+        var path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".zip");
+        using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            var files = new Dictionary<string, byte[]>
+            {
+                ["QuadeNor.Rmm.Agent.dll"] = File.ReadAllBytes(typeof(InventoryCollector).Assembly.Location),
+                ["QuadeNor.Rmm.Agent.exe"] = [1], ["hostfxr.dll"] = [1], ["coreclr.dll"] = [1],
+                ["QuadeNor.Rmm.Agent.deps.json"] = "{}"u8.ToArray(), ["QuadeNor.Rmm.Agent.runtimeconfig.json"] = "{}"u8.ToArray(),
+            };
+            foreach (var (name, bytes) in files.Where(x => !leaveOut.Contains(x.Key)))
+                using (var stream = archive.CreateEntry(name).Open()) stream.Write(bytes);
+            change?.Invoke(archive);
+        }
+        return path;
+    }
+
+    string Target() => Path.Combine(folder, Guid.NewGuid().ToString("N"));
+
+    [Fact]
+    public void AcceptsACompletePackageOfTheAgentsOwnAssembly()
+    {
+        var target = Target();
+        AgentUpgrade.Extract(Package(), target, InventoryCollector.Version);
+        Assert.True(File.Exists(Path.Combine(target, "QuadeNor.Rmm.Agent.exe")));
+    }
+
+    [Fact]
+    public void RefusesUnsafeNamesLinksMissingFilesAndAnotherVersion()
+    {
+        var packages = new[]
+        {
+            Package(a => a.CreateEntry("../evil.dll")),
+            Package(a => a.CreateEntry("runtimes/evil.dll")),
+            Package(a => a.CreateEntry("setup.ps1")),
+            Package(a => a.CreateEntry("linked.dll").ExternalAttributes = unchecked((int)0xA1FF0000)),
+            Package(null, "coreclr.dll"),
+        };
+        foreach (var package in packages)
+            Assert.Throws<InvalidDataException>(() => AgentUpgrade.Extract(package, Target(), InventoryCollector.Version));
+        Assert.Throws<InvalidDataException>(() => AgentUpgrade.Extract(Package(), Target(), "9.9.9"));
+    }
+}
+
+public class RemoteSessionEngineTests
+{
+    sealed class Provider : RemoteSupportProvider
+    {
+        public string? Password;
+        public int PasswordChanges;
+        public Task<RemoteSupportStatus> Status(CancellationToken ct) => Task.FromResult(new RemoteSupportStatus(true, "RustDesk",
+            "Healthy", "123456789", "1.4.8", "relay.support.example", DateTime.UtcNow, true, true, true, true, ""));
+        public Task Manage(string command, CancellationToken ct) => Task.CompletedTask;
+        public Task SetPassword(string password, CancellationToken ct) { Password = password; PasswordChanges++; return Task.CompletedTask; }
+    }
+
+    readonly Provider provider = new();
+    readonly RemoteLocalState state = new();
+    readonly FakeTimeProvider clock = new(DateTimeOffset.UtcNow);
+    readonly RSA key = RSA.Create(2048);
+    readonly RemoteSessionEngine engine;
+
+    public RemoteSessionEngineTests() => engine = new(provider, state, () => { }, clock);
+
+    JobPayload Job(string command, Guid? session = null)
+    {
+        var id = Guid.NewGuid();
+        var now = clock.GetUtcNow().UtcDateTime;
+        return new(id, Guid.NewGuid(), Guid.NewGuid(), command, "n-" + id, now, now.AddMinutes(5),
+            command == RemoteCommands.Create ? id : session);
+    }
+
+    Task<RemoteJobResult> Execute(JobPayload job) => engine.Execute(job, key.ExportSubjectPublicKeyInfoPem(), CancellationToken.None);
+
+    [Fact]
+    public async Task CreateSessionSetsAPasswordThatOnlyTheJobKeyOpens()
+    {
+        var job = Job(RemoteCommands.Create);
+        var result = await Execute(job);
+        Assert.Equal(("Ready", true, job.JobId), (result.Code, result.Success, state.ActiveId));
+        var credential = JsonSerializer.Deserialize<RemoteCredential>(
+            key.Decrypt(Convert.FromBase64String(result.EncryptedCredential!), RSAEncryptionPadding.OaepSHA256))!;
+        Assert.Equal((job.JobId, provider.Password), (credential.SessionId, credential.Password));
+        Assert.Equal(job.CreatedUtc.AddMinutes(30), credential.ExpiresUtc);
+        Assert.Same(result, await Execute(job));
+        Assert.Equal(1, provider.PasswordChanges);
+    }
+
+    [Fact]
+    public async Task OneSessionAtATimeAndEndOnlyTheActiveOne()
+    {
+        var first = Job(RemoteCommands.Create);
+        await Execute(first);
+        Assert.Equal("SessionBusy", (await Execute(Job(RemoteCommands.Create))).Code);
+        Assert.Equal("SessionBusy", (await Execute(Job("rustdesk.restart"))).Code);
+        Assert.Equal("WrongSession", (await Execute(Job(RemoteCommands.End, Guid.NewGuid()))).Code);
+        var password = provider.Password;
+        var end = await Execute(Job(RemoteCommands.End, first.JobId));
+        Assert.Equal(("Revoked", true), (end.Code, end.Success));
+        Assert.Null(state.ActiveId);
+        Assert.NotEqual(password, provider.Password);
+        Assert.Equal("SessionRevoked", (await Execute(first)).Code);
+    }
+
+    [Fact]
+    public async Task TickRevokesAfterExpiryAndAtStartup()
+    {
+        await Execute(Job(RemoteCommands.Create));
+        await engine.Tick(false, CancellationToken.None);
+        Assert.NotNull(state.ActiveId);
+        clock.Advance(TimeSpan.FromMinutes(31));
+        await engine.Tick(false, CancellationToken.None);
+        Assert.Null(state.ActiveId);
+        Assert.Equal(2, provider.PasswordChanges);
+
+        clock.Advance(TimeSpan.FromMinutes(1));
+        await Execute(Job(RemoteCommands.Create));
+        await engine.Tick(true, CancellationToken.None);
+        Assert.Null(state.ActiveId);
+        Assert.Equal(4, provider.PasswordChanges);
+    }
+}
