@@ -65,15 +65,20 @@ internal static class Native
     /// <summary>Starts or stops a service with sc.exe and waits until it is RUNNING or STOPPED.</summary>
     public static async Task ServiceState(string name, string state)
     {
-        if (state is not ("RUNNING" or "STOPPED")) throw new ArgumentException("Unsupported service state " + state + ".");
+        // sc.exe state codes: 1 stopped, 4 running, 7 paused; read by number as AgentReplacement does.
+        var wanted = state switch { "RUNNING" => "4", "STOPPED" => "1", _ => throw new ArgumentException("Unsupported service state " + state + ".") };
+        var requested = false;
         for (var attempt = 0; attempt < 120; attempt++)
         {
             var query = await Run(SystemTool("sc.exe"), ["query", name]);
-            if (query.Code != 0) throw new InvalidOperationException($"Windows could not query service {name} ({query.Code}).");
-            var current = Regex.Match(query.Output, @"STATE\s*:\s*\d+\s+(\w+)").Groups[1].Value;
-            if (current == state) return;
-            if (attempt == 0 && state == "RUNNING" && current == "STOPPED") await Checked(SystemTool("sc.exe"), "start", name);
-            else if (attempt == 0 && state == "STOPPED" && current is "RUNNING" or "PAUSED") await Checked(SystemTool("sc.exe"), "stop", name);
+            var current = Regex.Match(query.Output, @"(?m)^\s*[^:\r\n]+:\s*([1-7])\s").Groups[1].Value;
+            if (query.Code != 0 || current.Length == 0) throw new InvalidOperationException($"Windows could not query service {name} ({query.Code}).");
+            if (current == wanted) return;
+            if (!requested && (wanted == "4" ? current == "1" : current is "4" or "7"))
+            {
+                await Checked(SystemTool("sc.exe"), wanted == "4" ? "start" : "stop", name);
+                requested = true;
+            }
             await Task.Delay(500);
         }
         throw new TimeoutException($"Service {name} did not reach {state}.");
