@@ -206,3 +206,58 @@ public class RemoteSessionEngineTests
         Assert.Equal(4, provider.PasswordChanges);
     }
 }
+
+public class RustDeskVersionTests
+{
+    [Fact]
+    public void ParsesBuildSuffixesAndBlocksDowngradesAndUnknownVersions()
+    {
+        Assert.True(RustDeskVersion.TryParse(" 1.4.8+62 ", out var version));
+        Assert.Equal(new Version(1, 4, 8), version);
+        Assert.False(RustDeskVersion.TryParse("nightly", out _));
+        RustDeskVersion.AssertNoDowngrade("1.4.7", "1.4.8");
+        RustDeskVersion.AssertNoDowngrade("1.4.8-beta", "1.4.8");
+        Assert.Equal("DowngradeBlocked", Assert.Throws<RemoteOperationException>(() => RustDeskVersion.AssertNoDowngrade("1.5.0", "1.4.8")).Message);
+        Assert.Equal("UnknownVersionBlocked", Assert.Throws<RemoteOperationException>(() => RustDeskVersion.AssertNoDowngrade(null, "1.4.8")).Message);
+    }
+}
+
+public sealed class MsiCatalogTests : IDisposable
+{
+    readonly string catalog = Directory.CreateTempSubdirectory("catalog-").FullName;
+
+    public void Dispose() => Directory.Delete(catalog, true);
+
+    static object Entry(string sha256, Guid? upgradeCode = null, string version = "2.0.0") => new
+    {
+        title = "Tool", upgradeCode = upgradeCode ?? Guid.NewGuid(), version, sha256, publisherSha256 = new string('B', 64)
+    };
+
+    [Fact]
+    public async Task AnswersWithoutACatalogAndRefusesReleasesItDoesNotHold()
+    {
+        var msi = new MsiUpdates(catalog);
+        Assert.Equal("NoCatalog", msi.Scan().Item2);
+        var outcome = await msi.Install(new UpdateTarget("MSI", new string('C', 64), 0), DateTime.UtcNow.AddMinutes(5), CancellationToken.None);
+        Assert.Equal("Blocked", outcome.Stage);
+    }
+
+    [Fact]
+    public void RefusesInvalidOrConflictingCatalogs()
+    {
+        var code = Guid.NewGuid();
+        foreach (var entries in new[]
+        {
+            new[] { Entry(new string('a', 64)) },
+            new[] { Entry(new string('A', 64), version: "2.0") },
+            new[] { Entry(new string('A', 64), Guid.Empty) },
+            new[] { Entry(new string('A', 64), code), Entry(new string('D', 64), code) },
+            new[] { Entry(new string('A', 64)), Entry(new string('A', 64)) },
+            Enumerable.Range(0, 11).Select(i => Entry(i.ToString("X2").PadLeft(64, 'E'))).ToArray(),
+        })
+        {
+            File.WriteAllText(Path.Combine(catalog, "catalog.json"), JsonSerializer.Serialize(entries));
+            Assert.Throws<InvalidDataException>(() => new MsiUpdates(catalog).Scan());
+        }
+    }
+}
