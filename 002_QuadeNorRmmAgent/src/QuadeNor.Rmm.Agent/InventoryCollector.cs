@@ -14,8 +14,7 @@ public sealed class InventoryCollector
     public static string Version { get; } = typeof(InventoryCollector).Assembly.GetName().Version!.ToString(3);
 
     /// <summary>When Windows last started, from Win32_OperatingSystem.</summary>
-    public static DateTimeOffset LastBoot() =>
-        new(ManagementDateTimeConverter.ToDateTime((string)First("Win32_OperatingSystem", "LastBootUpTime")["LastBootUpTime"]));
+    public static DateTimeOffset LastBoot() => Boot(First("Win32_OperatingSystem", "LastBootUpTime"));
 
     public InventorySnapshot Capture()
     {
@@ -32,7 +31,7 @@ public sealed class InventoryCollector
         var windows = new WindowsInventory(
             os["BuildNumber"] as string,
             os["Caption"] as string,
-            Read(() => (DateTimeOffset?)new DateTimeOffset(ManagementDateTimeConverter.ToDateTime((string)os["LastBootUpTime"])).ToUniversalTime()),
+            Read(() => (DateTimeOffset?)Boot(os)),
             bios["SMBIOSBIOSVersion"] as string,
             Read(RestartPending),
             Read(SystemVolumeEncryption),
@@ -54,6 +53,9 @@ public sealed class InventoryCollector
         return results.Cast<ManagementBaseObject>().FirstOrDefault()
             ?? throw new ManagementException(wmiClass + " returned no instance.");
     }
+
+    private static DateTimeOffset Boot(ManagementBaseObject os) =>
+        new DateTimeOffset(ManagementDateTimeConverter.ToDateTime((string)os["LastBootUpTime"])).ToUniversalTime();
 
     private static bool? RestartPending()
     {

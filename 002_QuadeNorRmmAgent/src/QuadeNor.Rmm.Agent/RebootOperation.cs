@@ -11,7 +11,7 @@ namespace QuadeNor.Rmm.Agent;
 /// </summary>
 internal sealed class RebootOperation(string journal, Func<DateTimeOffset> lastBoot, Action<int> schedule, TimeProvider clock)
 {
-    private sealed record Record(DateTimeOffset Boot, DateTimeOffset ScheduledUtc, UpdateOutcome Outcome);
+    private sealed record Record(DateTimeOffset Boot, UpdateOutcome Outcome);
 
     public UpdateJobResult Run(JobPayload job)
     {
@@ -35,7 +35,7 @@ internal sealed class RebootOperation(string journal, Func<DateTimeOffset> lastB
         {
             outcome = new("RestartFailed", "Windows did not accept the restart request.", ex.HResult, true);
         }
-        Save(file, new Record(boot, now, outcome));
+        Save(file, new Record(boot, outcome));
         return new UpdateJobResult(job.Nonce, null!, outcome);
     }
 
