@@ -1,5 +1,5 @@
 // Stand-in for the QuadeNor RMM server, which is not part of this project. It keeps one tenant in
-// memory and does the work of each row of shared/server-api.md, so that the agent and the setup
+// memory and does the work of each row of "The server API" in README.md, so that the agent and the setup
 // program have something to talk to on this machine; /stub/* are the operator's calls.
 // Start: dotnet run --project stubs/RmmServer -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
@@ -144,7 +144,7 @@ app.MapGet("/stub/devices", () =>
     lock (gate) return devices.Values.Select(d => new
     {
         d.Id, d.ComputerName, d.Presence, d.Heartbeat, Observations = d.Observations.Values.OrderBy(o => o.Sequence).ToArray(),
-        Jobs = d.Jobs.Values.Select(j => new { j.Payload.JobId, j.Payload.Command, j.Result, SessionPassword = j.Credential?.Password })
+        Jobs = d.Jobs.Values.Select(j => new { j.Payload.JobId, j.Payload.Command, j.Result, SessionPassword = j.Credential?.Password }).ToArray()
     }).ToArray();
 });
 

@@ -6,7 +6,7 @@ using QuadeNor.Rmm.Contracts;
 
 namespace QuadeNor.Rmm.Agent;
 
-/// <summary>Enrollment, the reporting round and the signed jobs (shared/server-api.md).</summary>
+/// <summary>Enrollment, the reporting round and the signed jobs (README.md, "The server API").</summary>
 public partial class AgentWorker
 {
     private const int MaxDiagnosticChars = 16 * 1024;

@@ -93,5 +93,5 @@ internal static class Program
         error is IOException or InvalidOperationException or ArgumentException or UnauthorizedAccessException
             or TimeoutException or HttpRequestException
             ? error.Message
-            : "Setup failed unexpectedly. Nothing more can be shown here; check the Windows event log.";
+            : "Setup failed unexpectedly.";
 }
