@@ -70,6 +70,7 @@ public sealed partial class TelemetryOutbox(
         lock (gate) {
         if (inFlight != item.Path || !receipt.Covers(item.Batch)) return false;
         if (!TryDelete(item.Path)) return false;
+        inFlight = null;
         losses = losses with { Rejected = losses.Rejected + receipt.OutsideRetention };
         lossesChanged |= receipt.OutsideRetention > 0;
         SaveLosses();
@@ -81,6 +82,7 @@ public sealed partial class TelemetryOutbox(
     {
         lock (gate) {
         if (inFlight != item.Path || !TryDelete(item.Path)) return false;
+        inFlight = null;
         losses = losses with { Rejected = losses.Rejected + item.Batch.Observations.Length };
         lossesChanged = true;
         SaveLosses();
