@@ -84,7 +84,7 @@ internal sealed class AgentUpgrade
             ValidateInstallation();
             var assemblyVersion = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(Install, AgentDll)).Version;
             if (assemblyVersion is null || Version.Parse(assemblyVersion.ToString(3)) >= Version.Parse(release.Version)
-                || Version.Parse("0.9.0") < Version.Parse(release.MinimumUpdater)
+                || Version.Parse(AgentUpgradeProtocol.UpdaterVersion) < Version.Parse(release.MinimumUpdater)
                 || DateTime.UtcNow >= job.CreatedUtc.AddMinutes(10))
                 throw new InvalidDataException("Release version or approval window is incompatible.");
             using var settings = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(Path.Combine(Install, "appsettings.json")));
@@ -198,7 +198,7 @@ internal sealed class AgentUpgrade
                     or "QuadeNor.Rmm.Agent.runtimeconfig.json";
             expanded += entry.Length;
             var link = (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000 || (entry.ExternalAttributes & 0x400) != 0;
-            if (!safe || !allowed || !names.Add(name) || expanded > 400 * 1024 * 1024 || link)
+            if (!safe || !allowed || !names.Add(name) || expanded > AgentUpgradeProtocol.MaxExpandedBytes || link)
                 throw new InvalidDataException("Unexpected file or link in agent release.");
             entry.ExtractToFile(Path.Combine(target, name));
         }

@@ -139,7 +139,7 @@ public sealed class RemoteBroker(IConfiguration config, ILogger<RemoteBroker> lo
                     }
                     else if (current.Installed
                         && RustDeskVersion.TryParse(current.Version, out var installedVersion)
-                        && RustDeskVersion.TryParse(config["RustDesk:ApprovedVersion"] ?? "1.4.8", out var approvedVersion)
+                        && RustDeskVersion.TryParse(config["RustDesk:ApprovedVersion"] ?? RustDeskProvider.ApprovedVersion, out var approvedVersion)
                         && installedVersion < approvedVersion
                         && config.GetValue<bool>("RustDesk:AutoUpdate"))
                     {

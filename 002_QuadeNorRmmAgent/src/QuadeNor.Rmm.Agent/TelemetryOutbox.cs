@@ -11,7 +11,7 @@ public sealed partial class TelemetryOutbox(
     int maxFiles,
     TimeProvider clock)
 {
-    const int MaxProtectedBytes = 512 * 1024 + 4 * 1024;
+    const int MaxProtectedBytes = TelemetryProtocol.MaxBatchBytes + 4 * 1024;
     readonly object gate = new();
     string CountsPath => Path.Combine(directory, "losses.json");
     Losses losses = new(0, 0, 0);
@@ -25,7 +25,7 @@ public sealed partial class TelemetryOutbox(
         try {
             Initialize();
             var plain = JsonSerializer.SerializeToUtf8Bytes(batch);
-            if (plain.Length > 512 * 1024) return DropIncoming(batch);
+            if (plain.Length > TelemetryProtocol.MaxBatchBytes) return DropIncoming(batch);
             var bytes = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
             if (bytes.Length > maxBytes || bytes.Length > MaxProtectedBytes) return DropIncoming(batch);
             if (!Trim(bytes.Length, 1)) return DropIncoming(batch);

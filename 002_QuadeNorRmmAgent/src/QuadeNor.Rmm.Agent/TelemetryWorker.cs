@@ -57,7 +57,7 @@ public sealed class TelemetryWorker : BackgroundService
         var rejected = Interlocked.Read(ref invalidSignatures);
         var queue = Volatile.Read(ref endpoint)?.Outbox.Status(rejected, sampleSeconds) ??
             new TelemetryQueueStatus(0, 0, 0, 0, 0, rejected, sampleSeconds);
-        return new(1, InventoryCollector.Version, Capabilities(), helper, queue, session);
+        return new(TelemetryProtocol.Version, InventoryCollector.Version, Capabilities(), helper, queue, session);
     }
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -93,7 +93,7 @@ public sealed class TelemetryWorker : BackgroundService
                     logger.LogWarning("Periodic hardware inventory was unavailable ({Type}).", ex.GetType().Name);
                 }
             }
-            if (active.Outbox.Enqueue(new(1, Guid.NewGuid(), items.ToArray()))) {
+            if (active.Outbox.Enqueue(new(TelemetryProtocol.Version, Guid.NewGuid(), items.ToArray()))) {
                 if (items.Count == 2) lastInventory = currentTimestamp;
             }
             else logger.LogWarning("A telemetry batch could not be retained within the local outbox limits.");

@@ -73,7 +73,7 @@ public sealed class UpdateBroker : BackgroundService
                     }
                     else throw new CryptographicException("Invalid signed update request.");
                 }
-                await BrokerWire.Write(server, new UpdateBrokerResponse(immediate, true, upgrade.Enabled), io.Token, 65536);
+                await BrokerWire.Write(server, new UpdateBrokerResponse(immediate, true, upgrade.Enabled), io.Token, BrokerWire.DefaultMaxBytes);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -168,6 +168,6 @@ public sealed class UpdateBrokerClient(IConfiguration config)
         await pipe.ConnectAsync(2000, deadline.Token);
         BrokerPeer.Verify(pipe, "QuadeNorRmmUpdates");
         await BrokerWire.Write(pipe, new UpdateBroker.Request(job, InventoryCollector.Version), deadline.Token, 32768);
-        return await BrokerWire.Read<UpdateBrokerResponse>(pipe, deadline.Token, 65536);
+        return await BrokerWire.Read<UpdateBrokerResponse>(pipe, deadline.Token, BrokerWire.DefaultMaxBytes);
     }
 }

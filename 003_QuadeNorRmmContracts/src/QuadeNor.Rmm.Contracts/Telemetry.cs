@@ -51,9 +51,9 @@ public sealed record TelemetryAcknowledgement(
     /// <summary>True when the counts account for every observation the batch carried.</summary>
     public bool Covers(TelemetryBatch batch) =>
         BatchId == batch.BatchId
-        && Committed is >= 0 and <= 16
-        && Duplicate is >= 0 and <= 16
-        && OutsideRetention is >= 0 and <= 16
+        && Committed is >= 0 and <= TelemetryProtocol.MaxObservations
+        && Duplicate is >= 0 and <= TelemetryProtocol.MaxObservations
+        && OutsideRetention is >= 0 and <= TelemetryProtocol.MaxObservations
         && Committed + Duplicate + OutsideRetention == batch.Observations.Length;
 }
 
