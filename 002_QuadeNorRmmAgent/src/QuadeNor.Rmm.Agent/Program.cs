@@ -1,7 +1,7 @@
 using QuadeNor.Rmm.Agent;
 if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException("This agent supports Windows desktops and Windows Server.");
 var builder=Host.CreateApplicationBuilder(new HostApplicationBuilderSettings{Args=args.Where(x=>x is not "--remote-helper" and not "--update-helper").ToArray(),ContentRootPath=AppContext.BaseDirectory});
-if(args.Contains("--update-helper")){builder.Services.AddWindowsService(o=>o.ServiceName="QuadeNorRmmUpdates");builder.Services.AddHostedService<UpdateBroker>();await builder.Build().RunAsync();return;}
+if(args.Contains("--update-helper")){builder.Services.AddWindowsService(o=>o.ServiceName=UpdateBroker.Service);builder.Services.AddHostedService<UpdateBroker>();await builder.Build().RunAsync();return;}
 if(args.Contains("--remote-helper")){builder.Services.AddWindowsService(o=>o.ServiceName="QuadeNorRmmRemote");builder.Services.AddHostedService<RemoteBroker>();await builder.Build().RunAsync();return;}
 builder.Services.AddWindowsService(o=>o.ServiceName="QuadeNor RMM Agent");
 builder.Services.AddSingleton<AgentStateStore>();builder.Services.AddSingleton<InventoryCollector>();builder.Services.AddSingleton<InspectionCollector>();builder.Services.AddSingleton<RemoteBrokerClient>();builder.Services.AddSingleton<UpdateBrokerClient>();

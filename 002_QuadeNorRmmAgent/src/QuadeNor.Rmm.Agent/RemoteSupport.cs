@@ -10,10 +10,10 @@ public sealed class RemoteSessionEngine(RemoteSupportProvider provider,RemoteLoc
   else if(startup&&!state.Unmanaged&&(await provider.Status(ct)).Installed)await Revoke(ct);
  }
  public async Task<RemoteJobResult> Execute(JobPayload job,string publicKey,CancellationToken ct){
-  if(state.Results.TryGetValue(job.JobId,out var saved))return job.Command=="rustdesk.create_session"&&job.RemoteSessionId!=state.ActiveId?new(job.Nonce,false,"SessionRevoked",await Status(ct),null,null):saved.Result;
+  if(state.Results.TryGetValue(job.JobId,out var saved))return job.Command==RemoteCommands.Create&&job.RemoteSessionId!=state.ActiveId?new(job.Nonce,false,"SessionRevoked",await Status(ct),null,null):saved.Result;
   RemoteJobResult result;
   try{
-   if(job.Command=="rustdesk.create_session"){
+   if(job.Command==RemoteCommands.Create){
     if(state.Unmanaged||job.RemoteSessionId==null||job.RemoteSessionId!=job.JobId||state.ActiveId!=null)throw new RemoteOperationException("SessionBusy");
     if((await Status(ct)).Status!="Healthy")throw new RemoteOperationException("NotHealthy");
     var expires=job.CreatedUtc.AddMinutes(30);if(expires<=clock.GetUtcNow().UtcDateTime)throw new RemoteOperationException("Expired");
@@ -21,7 +21,7 @@ public sealed class RemoteSessionEngine(RemoteSupportProvider provider,RemoteLoc
     var password=RemoteProtocol.Password();await provider.SetPassword(password,ct);
     result=new RemoteJobResult(job.Nonce,true,"Ready",await Status(ct),RemoteProtocol.Seal(new(state.ActiveId.Value,password,expires),publicKey),expires);
    }
-   else if(job.Command=="rustdesk.end_session"){
+   else if(job.Command==RemoteCommands.End){
     if(state.ActiveId!=null&&state.ActiveId!=job.RemoteSessionId)throw new RemoteOperationException("WrongSession");
     if(state.ActiveId!=null)await Revoke(ct);
     result=new RemoteJobResult(job.Nonce,true,"Revoked",await Status(ct),null,null);

@@ -137,11 +137,11 @@ public sealed class TelemetryWorker : BackgroundService
 
     internal string[] Capabilities()
     {
-        var values = new List<string> { "inventory.refresh", "inventory.inspect", "powershell.system" };
+        var values = new List<string> { Commands.Refresh, Commands.Inspect, MaintenanceCommands.System };
         values.AddRange(remote.Enabled ? RemoteCommands.All : []);
-        values.AddRange(updates.Available ? ["updates.scan", "updates.install"] : []);
-        values.AddRange(updates.SupportsRestart ? ["system.reboot"] : []);
-        values.AddRange(updates.SupportsAgentUpgrade ? ["agent.upgrade"] : []);
+        values.AddRange(updates.Available ? [UpdateCommands.Scan, UpdateCommands.Install] : []);
+        values.AddRange(updates.SupportsRestart ? [MaintenanceCommands.Reboot] : []);
+        values.AddRange(updates.SupportsAgentUpgrade ? [AgentUpgradeProtocol.Command] : []);
         return values.ToArray();
     }
 

@@ -57,17 +57,17 @@ public sealed class UpdateBroker : BackgroundService
                 if (request.Job is not null)
                 {
                     var job = JobCrypto.Verify(request.Job, identity.JobPublicKey, identity.TenantId, identity.DeviceId, DateTime.UtcNow);
-                    if (job.Command == "agent.upgrade" && job.AgentRelease is not null && job.Update is null
+                    if (job.Command == AgentUpgradeProtocol.Command && job.AgentRelease is not null && job.Update is null
                         && !job.RemoteSessionId.HasValue)
                     {
                         if ((immediate = upgrade.Read(job.JobId)) is null && (active is null || active.IsCompleted))
                             active = Task.Run(() => upgrade.Execute(job, ct), CancellationToken.None);
                     }
-                    else if (job.Command == "system.reboot" && job.Update is null && !job.RemoteSessionId.HasValue)
+                    else if (job.Command == MaintenanceCommands.Reboot && job.Update is null && !job.RemoteSessionId.HasValue)
                     {
                         if (active is null || active.IsCompleted) immediate = power.Run(job);
                     }
-                    else if (UpdateCommands.Includes(job.Command) && (job.Command == "updates.scan" ? job.Update is null : job.Update?.IsValid() == true))
+                    else if (UpdateCommands.Includes(job.Command) && (job.Command == UpdateCommands.Scan ? job.Update is null : job.Update?.IsValid() == true))
                     {
                         immediate = Handle(job, journal, msi, ct);
                     }
@@ -90,7 +90,7 @@ public sealed class UpdateBroker : BackgroundService
         if (File.Exists(file))
         {
             var existing = JsonSerializer.Deserialize<Journal>(File.ReadAllBytes(file)) ?? throw new InvalidDataException();
-            return existing.Result ?? new UpdateJobResult(job.Nonce, job.Command == "updates.scan" ? FailedScan() : null,
+            return existing.Result ?? new UpdateJobResult(job.Nonce, job.Command == UpdateCommands.Scan ? FailedScan() : null,
                 new UpdateOutcome("Interrupted", "The update helper restarted before confirming the result. Check current update state before retrying.", null));
         }
 
@@ -111,12 +111,12 @@ public sealed class UpdateBroker : BackgroundService
     {
         var outcome = job.Command switch
         {
-            "updates.scan" => null,
-            "updates.install" when job.Update!.Provider == "MSI" => await msi.Install(job.Update, job.ExpiresUtc, ct),
-            "updates.install" => WindowsUpdates.Install(job.Update!, job.ExpiresUtc),
+            UpdateCommands.Scan => null,
+            UpdateCommands.Install when job.Update!.Provider == "MSI" => await msi.Install(job.Update, job.ExpiresUtc, ct),
+            UpdateCommands.Install => WindowsUpdates.Install(job.Update!, job.ExpiresUtc),
             _ => throw new CryptographicException("Unsupported update command.")
         };
-        return job.Command == "updates.scan" ? Scan(job.Nonce, msi)
+        return job.Command == UpdateCommands.Scan ? Scan(job.Nonce, msi)
             : new UpdateJobResult(job.Nonce, null, outcome!);
     }
 
@@ -166,7 +166,7 @@ public sealed class UpdateBrokerClient(IConfiguration config)
         deadline.CancelAfter(TimeSpan.FromSeconds(5));
         using var pipe = new NamedPipeClientStream(".", UpdateBroker.Pipe, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);
         await pipe.ConnectAsync(2000, deadline.Token);
-        BrokerPeer.Verify(pipe, "QuadeNorRmmUpdates");
+        BrokerPeer.Verify(pipe, UpdateBroker.Service);
         await BrokerWire.Write(pipe, new UpdateBroker.Request(job, InventoryCollector.Version), deadline.Token, 32768);
         return await BrokerWire.Read<UpdateBrokerResponse>(pipe, deadline.Token, BrokerWire.DefaultMaxBytes);
     }

@@ -11,5 +11,5 @@ public static class Commands
         || RemoteCommands.All.Contains(command)
         || UpdateCommands.Includes(command)
         || MaintenanceCommands.Includes(command)
-        || command == "agent.upgrade";
+        || command == AgentUpgradeProtocol.Command;
 }
