@@ -261,7 +261,7 @@ internal static class AgentReplacement
         }
         var startup = key.GetValue("Start") switch
         {
-            2 when key.GetValue("DelayedAutoStart") is int delayed && delayed == 1
+            2 when key.GetValue("DelayedAutoStart") is 1
                 => "delayed-auto",
             2 => "auto",
             3 => "demand",

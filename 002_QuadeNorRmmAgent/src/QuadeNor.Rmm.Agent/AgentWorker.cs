@@ -50,9 +50,9 @@ public partial class AgentWorker : BackgroundService
         InventorySnapshot snapshot = inventory.Capture() with
         {
             Inspection = inspectionSnapshot,
-            RemoteSupport = remoteStatus
+            RemoteSupport = remoteStatus,
+            Capabilities = telemetry.Capabilities()
         };
-        snapshot = snapshot with { Capabilities = telemetry.Capabilities() };
         telemetry.ObserveHelper(remoteStatus);
         using var response = await client.PostAsJsonAsync(
             "/agent/v1/heartbeat", new HeartbeatRequest(snapshot, telemetry.IsSupported), ct);

@@ -174,9 +174,9 @@ internal sealed class MsiUpdates
         var product = new StringBuilder(39); var value = new StringBuilder(64);
         var upgradeId = upgradeCode.ToString("B").ToUpperInvariant();
         Version? best = null;
-        for (uint product_index = 0; product_index < 32; product_index++)
+        for (uint index = 0; index < 32; index++)
         {
-            var enumeration = MsiEnumRelatedProducts(upgradeId, 0, product_index, product);
+            var enumeration = MsiEnumRelatedProducts(upgradeId, 0, index, product);
             if (enumeration == 259) return (best, true); if (enumeration != 0) break;
             var productCode = product.ToString(); var length = (uint)value.Capacity;
             var error = MsiGetProductInfoEx(productCode, null, 4, "State", value, ref length);

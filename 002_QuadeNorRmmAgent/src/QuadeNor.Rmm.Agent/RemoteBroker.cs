@@ -83,7 +83,7 @@ public sealed class RemoteBroker(IConfiguration config, ILogger<RemoteBroker> lo
                         var payload = JobCrypto.Verify(signed, identity.JobPublicKey,
                             identity.TenantId, identity.DeviceId, DateTime.UtcNow);
                         if (!RemoteCommands.All.Contains(payload.Command))
-                            throw new System.Security.Cryptography.CryptographicException();
+                            throw new CryptographicException();
                         result = await engine.Execute(payload, identity.JobPublicKey, deadline.Token);
                     }
                     RemoteSupportStatus status;

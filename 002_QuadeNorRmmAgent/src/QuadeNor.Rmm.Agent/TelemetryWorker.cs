@@ -28,7 +28,7 @@ public sealed class TelemetryWorker : BackgroundService
     long invalidSignatures;
 
     public TelemetryWorker(IHttpClientFactory clients, InventoryCollector inventory, WindowsMetricCollector metrics, RemoteBrokerClient remote,
-        UpdateBrokerClient updates, Microsoft.Extensions.Configuration.IConfiguration config, AgentStateStore store, Microsoft.Extensions.Logging.ILogger<TelemetryWorker> logger)
+        UpdateBrokerClient updates, IConfiguration config, AgentStateStore store, ILogger<TelemetryWorker> logger)
     {
         (this.clients, this.inventory, this.metrics, this.remote, this.updates, this.config, this.store, this.logger) =
             (clients, inventory, metrics, remote, updates, config, store, logger);
