@@ -75,7 +75,7 @@ internal static class AgentInstaller
         {
             var settings = new
             {
-                Agent = new { ServerUrl = origin.AbsoluteUri, DataPath, EnrollmentTokenPath = tokenPath, AllowInsecureTransport = false },
+                Agent = new { ServerUrl = origin.AbsoluteUri, DataPath, EnrollmentTokenPath = tokenPath, AllowLocalHttp = false },
                 RustDesk = new { Enabled = rustDesk },
                 Updates = new { Enabled = updates },
                 Logging = new { LogLevel = new Dictionary<string, string> { ["Default"] = "Information", ["System.Net.Http.HttpClient"] = "Warning" } }
