@@ -25,16 +25,16 @@ with zipfile.ZipFile(target, "w", zipfile.ZIP_DEFLATED) as archive:
 PY
 }
 
-dotnet publish 002_QuadeNorRmmAgent/QuadeNor.Rmm.Agent.csproj -c Release -r win-x64 --self-contained -p:DebugType=none -o "$out/agent"
+dotnet publish src/QuadeNor.Rmm.Agent/QuadeNor.Rmm.Agent.csproj -c Release -r win-x64 --self-contained -p:DebugType=none -o "$out/agent"
 zipdir "$out/agent" "$out/AgentPayload.zip"
 
-dotnet publish 001_QuadeNorRmmAgentClient/QuadeNor.Rmm.Desktop.csproj -c Release -r win-x64 --self-contained -p:DebugType=none \
+dotnet publish src/QuadeNor.Rmm.Desktop/QuadeNor.Rmm.Desktop.csproj -c Release -r win-x64 --self-contained -p:DebugType=none \
   -p:AgentPayload="$out/AgentPayload.zip" -o "$out/desktop"
 python3 -c 'import json, sys; json.dump({"ServerUrl": sys.argv[1], "EnableRustDesk": sys.argv[2] == "true"}, open(sys.argv[3], "w"), indent=2)' \
   "$server" "$rustdesk" "$out/desktop/client-setup.json"
 zipdir "$out/desktop" "$out/DesktopPayload.zip"
 
-dotnet build 004_ClientDeployment/ClientDeployment.csproj -c Release -p:DesktopPayload="$out/DesktopPayload.zip" -o "$out/launcher"
+dotnet build src/ClientDeployment/ClientDeployment.csproj -c Release -p:DesktopPayload="$out/DesktopPayload.zip" -o "$out/launcher"
 
 # Each zip holds what its reader requires, and each program carries its zip.
 python3 - "$out" <<'PY'
