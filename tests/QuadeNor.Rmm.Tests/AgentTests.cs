@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Time.Testing;
 using QuadeNor.Rmm.Agent;
 using QuadeNor.Rmm.Contracts;
@@ -204,6 +205,25 @@ public class RemoteSessionEngineTests
         await engine.Tick(true, CancellationToken.None);
         Assert.Null(state.ActiveId);
         Assert.Equal(4, provider.PasswordChanges);
+    }
+
+    [Fact]
+    public async Task AShutdownDuringAToolCommandIsNotKeptAsTheJobsResult()
+    {
+        // RustDeskProvider runs the tool from Program Files; this one runs until it is killed.
+        var tool = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk", "rustdesk.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(tool)!);
+        File.WriteAllText(tool, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var rustDesk = new RemoteSessionEngine(new RustDeskProvider(new ConfigurationBuilder().Build()), state, () => { }, clock);
+            using var shutdown = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                rustDesk.Execute(Job("rustdesk.uninstall"), key.ExportSubjectPublicKeyInfoPem(), shutdown.Token));
+            Assert.Empty(state.Results);
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(tool)!, true); }
     }
 }
 
