@@ -151,6 +151,8 @@ internal static class AgentInstaller
         using var embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("AgentPayload.zip")
             ?? throw new IOException("Agent payload missing. Use the packaged DaldeNia.exe or select the complete published agent folder.");
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuadeNor", "SetupPackages", Guid.NewGuid().ToString("N"));
+        // The extraction serves only this run of setup: remove it when the program exits.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(root, true); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } };
         Directory.CreateDirectory(root); await Native.Protect(root, false);
         using var archive = new ZipArchive(embedded, ZipArchiveMode.Read);
         long expanded = 0;
